@@ -44,6 +44,7 @@ using IColumn = MapInfo.Types.Data.IColumn;
 using ITable = MapInfo.Types.Data.ITable;
 using ITask = MapInfo.Types.ITask;
 using IWindowInfo = MapInfo.Types.IWindowInfo;
+using Key = MapInfo.Data.Key;
 using LiApiSubscriptionInfo = MapInfo.Types.LiApiSubscriptionInfo;
 using MIDbType = MapInfo.Data.MIDbType;
 using Pen = DriveTime.Styles.Pen;

@@ -1,0 +1,9 @@
+namespace RoutingServer
+{
+    internal static class Program
+    {
+        private static void Main(string[] args)
+        {
+        }
+    }
+}
