@@ -1,7 +1,7 @@
 // Stand-in for the host's data engine (MapInfo.Data, MapInfo.Engine): tables live in files at
 // their paths, in a plain text format of this stand-in's own, so that a table written by one
-// caller can be opened again by path. Line 1 lists the columns ("alias:Type:width", tab
-// separated); every further line is one feature: key, WKT geometry, style clause, then the
+// caller can be opened again by path. Line 1 holds the table's format, then its columns
+// ("alias:Type:width"), tab separated; every further line is one feature: key, WKT geometry, style clause, then the
 // column values. Tabs, line breaks and backslashes inside a field are escaped. See README.md.
 using System;
 using System.Collections.Generic;
@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using MapInfo.Styles;
+using MapInfo.Types.Data;
 
 namespace MapInfo.Data
 {
@@ -173,14 +174,17 @@ namespace MapInfo.Data
     {
         private readonly List<Feature> _features;
 
-        private Table(string path, IReadOnlyList<Column> columns, List<Feature> features)
+        private Table(string path, DataFormat format, IReadOnlyList<Column> columns, List<Feature> features)
         {
             Path = path;
+            Format = format;
             TableInfo = new TableInfo(columns);
             _features = features;
         }
 
         public string Path { get; }
+
+        public DataFormat Format { get; }
 
         public TableInfo TableInfo { get; }
 
@@ -189,19 +193,20 @@ namespace MapInfo.Data
         internal static Table Open(string path)
         {
             var lines = File.ReadAllLines(path);
-            var columns = lines[0].Split('\t').Skip(1).Select(def =>
+            var header = lines[0].Split('\t');
+            var columns = header.Skip(1).Select(def =>
             {
                 var parts = def.Split(':');
                 return new Column(parts[0], (MIDbType)Enum.Parse(typeof(MIDbType), parts[1]), int.Parse(parts[2], CultureInfo.InvariantCulture));
             }).ToList();
-            var table = new Table(path, columns, new List<Feature>());
+            var table = new Table(path, (DataFormat)Enum.Parse(typeof(DataFormat), header[0]), columns, new List<Feature>());
             table._features.AddRange(lines.Skip(1).Where(l => l.Length > 0).Select(l => Feature.FromLine(table, columns, l)));
             return table;
         }
 
-        internal static Table Create(string path, IEnumerable<Column> columns)
+        internal static Table Create(string path, DataFormat format, IEnumerable<Column> columns)
         {
-            var table = new Table(path, columns.ToList(), new List<Feature>());
+            var table = new Table(path, format, columns.ToList(), new List<Feature>());
             table.Save();
             return table;
         }
@@ -236,7 +241,7 @@ namespace MapInfo.Data
 
         private void Save()
         {
-            var header = "columns\t" + string.Join("\t", TableInfo.Columns.Select(c => $"{c.Alias}:{c.DataType}:{c.Width}"));
+            var header = Format + "\t" + string.Join("\t", TableInfo.Columns.Select(c => $"{c.Alias}:{c.DataType}:{c.Width}"));
             File.WriteAllLines(Path, new[] { header }.Concat(_features.Select(f => f.ToLine(TableInfo.Columns))));
         }
     }
@@ -246,6 +251,7 @@ namespace MapInfo.Engine
 {
     using System.Collections.Generic;
     using MapInfo.Data;
+    using MapInfo.Types.Data;
 
     public sealed class Session
     {
@@ -259,6 +265,6 @@ namespace MapInfo.Engine
         public Table OpenTable(string path) => Table.Open(path);
 
         /// <summary>Creates (or replaces) the table file at path with these columns and no features.</summary>
-        public Table CreateTable(string path, IEnumerable<Column> columns) => Table.Create(path, columns);
+        public Table CreateTable(string path, DataFormat format, IEnumerable<Column> columns) => Table.Create(path, format, columns);
     }
 }

@@ -30,6 +30,11 @@ namespace MapInfo.Types
         void SaveQueryTable(ITable table, string folder, out string savedPath);
         void SaveCopyToNativeX(ITable table, string path);
         string GetPreferencePath(PreferencePath preferencePath);
+        void AddRibbonButton(string caption, ICommand command);
+        IWindowInfo ShowDockedPanel(object content, string title);
+
+        /// <summary>Raised when the user signs out of the cloud services or switches account.</summary>
+        event EventHandler<LiApiCredentialsEventArgs> LiApiCredentialsChanged;
     }
 
     public interface ICatalog
@@ -41,6 +46,11 @@ namespace MapInfo.Types
         ITable SelectionTable();
         ITable OpenTable(string path);
         ITable OpenTable(string path, int flags, string alias);
+
+        event EventHandler TableOpened;
+        event EventHandler TableClosed;
+        event EventHandler SelectionChanged;
+        event EventHandler AllTablesClosed;
     }
 
     public interface ITables : IEnumerable<ITable>
@@ -71,6 +81,8 @@ namespace MapInfo.Types
     public interface IWindowInfo
     {
         void Close(bool save = false);
+
+        event EventHandler Closed;
     }
 
     public interface IDockingManager
