@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using DriveTime.Properties;
 using DriveTimeApi.Model;
 using DriveTimeApi.Service;
@@ -13,27 +11,23 @@ namespace DriveTime.Tests
 {
     public class ServiceTests : IDisposable
     {
-        private const string User = "ann", Password = "secret", Token = "abc123";
+        private const string User = RoutingServerFixture.User, Password = RoutingServerFixture.Password, Token = RoutingServerFixture.Token;
         private readonly string _cloudUrl = Settings.Default.DT_LIAPI_URL;
+        private readonly RoutingServerFixture _fixture = new RoutingServerFixture();
         private readonly StandInRoutingServer _server;
         private readonly string _url;
 
         public ServiceTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _url = $"http://127.0.0.1:{port}/";
-            _server = new StandInRoutingServer(port, User, Password, Token);
-            _server.Start();
+            _server = _fixture.Server;
+            _url = _fixture.Url;
             Settings.Default.DT_LIAPI_URL = _url;
         }
 
         public void Dispose()
         {
             Settings.Default.DT_LIAPI_URL = _cloudUrl;
-            _server.Dispose();
+            _fixture.Dispose();
         }
 
         private static DriveTimeService Cloud(string token) =>
