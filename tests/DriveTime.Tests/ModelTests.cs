@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using DriveTime.Controls;
 using DriveTime.Model;
 using DriveTime.Properties;
 using DriveTimeApi.Model;
@@ -135,6 +136,21 @@ namespace DriveTime.Tests
             Assert.Equal(defaultUnit, settings.DT_TRAVELBOUNDARY_UNIT);
             Assert.Equal(defaultCosts, settings.DT_COSTS);
             settings.Save();
+        }
+
+        [Fact]
+        public void PalettesHoldEveryGroupInTheSizesTheZonesUseAndTheDefaultTheme()
+        {
+            var collections = new[] { ColorBrewerPalettes.SingleHue, ColorBrewerPalettes.MultiHue };
+            foreach (var groups in collections)
+            {
+                // One to six zones take themes of 4 to 7 colours, looked up by name and size.
+                Assert.All(groups.GroupBy(g => g.GroupName), byName => Assert.Equal(new[] { 4, 5, 6, 7 }, byName.Select(g => g.NumOfColors).OrderBy(n => n)));
+                Assert.All(groups, g => Assert.Equal(g.NumOfColors, g.Colors.Count));
+            }
+            var all = collections.SelectMany(g => g).ToList();
+            Assert.Equal(all.Count, all.Select(g => g.Id).Distinct().Count());
+            Assert.Contains(ColorBrewerPalettes.SingleHue, g => g.Id == (string)Settings.Default.Properties[nameof(Settings.DT_THEME)].DefaultValue);
         }
     }
 }
