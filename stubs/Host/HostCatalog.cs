@@ -14,10 +14,14 @@ namespace MapInfo.Types
     public sealed class HostCatalog : ICatalog, ITables
     {
         private readonly List<HostTable> _tables = new List<HostTable>();
+        private readonly List<HostTable> _hidden = new List<HostTable>();
 
         public event EventHandler TableOpened;
         public event EventHandler TableClosed;
+        // The stand-in has no selection that could change.
+#pragma warning disable 67
         public event EventHandler SelectionChanged;
+#pragma warning restore 67
         public event EventHandler AllTablesClosed;
 
         public ITables Tables => this;
@@ -28,28 +32,37 @@ namespace MapInfo.Types
 
         public ITable OpenTable(string path) => OpenTable(path, 0, Path.GetFileNameWithoutExtension(path));
 
+        /// <param name="flags">1 opens the table hidden, as the add-in opens its sample table: it is not listed.</param>
         public ITable OpenTable(string path, int flags, string alias)
         {
-            var table = GetByPath(path);
+            var table = GetByPath(path) ?? _hidden.FirstOrDefault(t => SamePath(t, path));
             if (table == null)
             {
                 var opened = new HostTable(this, Path.GetFullPath(path), alias);
-                _tables.Add(opened);
-                TableOpened?.Invoke(this, EventArgs.Empty);
+                (flags == 1 ? _hidden : _tables).Add(opened);
+                if (flags != 1)
+                {
+                    TableOpened?.Invoke(this, EventArgs.Empty);
+                }
                 table = opened;
             }
             return table;
         }
 
-        public ITable GetByPath(string path) =>
-            string.IsNullOrEmpty(path) ? null : _tables.FirstOrDefault(t => string.Equals(t.FullPath, Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
+        public ITable GetByPath(string path) => string.IsNullOrEmpty(path) ? null : _tables.FirstOrDefault(t => SamePath(t, path));
 
         public IEnumerator<ITable> GetEnumerator() => _tables.Cast<ITable>().GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
+        private static bool SamePath(ITable table, string path) => string.Equals(table.FullPath, Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase);
+
         internal void Closed(HostTable table)
         {
+            if (_hidden.Remove(table))
+            {
+                return;
+            }
             _tables.Remove(table);
             TableClosed?.Invoke(this, EventArgs.Empty);
             if (_tables.Count == 0)
