@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using DriveTime.Controls;
 using DriveTime.Model;
@@ -26,7 +27,7 @@ namespace DriveTime.Tests
         private sealed class FakeTable : ITable
         {
             public string Alias { get; set; }
-            public string FullPath => "/data/" + Alias + ".tab";
+            public string FullPath { get; set; }
             public TableType TableType { get; set; }
             public DataFormat DataFormat => DataFormat.NativeX;
             public IEnumerable<IColumn> Columns { get; set; }
@@ -151,6 +152,50 @@ namespace DriveTime.Tests
             var all = collections.SelectMany(g => g).ToList();
             Assert.Equal(all.Count, all.Select(g => g.Id).Distinct().Count());
             Assert.Contains(ColorBrewerPalettes.SingleHue, g => g.Id == (string)Settings.Default.Properties[nameof(Settings.DT_THEME)].DefaultValue);
+        }
+
+        [Fact]
+        public void ZoneAsksThePanelAboutItsCostAndReportsChanges()
+        {
+            var validated = 0;
+            Validator.Init((name, value) => name == "Cost" && (double)value > 2 ? $"{value} is too far" : string.Empty, () => validated++);
+            var zone = new Zone();
+            Assert.False(zone.HasValidationError);
+
+            zone.Cost = 3;
+            Assert.True(zone.HasValidationError);
+            Assert.Equal("3 is too far", zone.Error);
+            Assert.Equal(zone.Error, zone["Cost"]);
+            zone.Cost = 3;
+            zone.Cost = 1;
+            Assert.False(zone.HasValidationError);
+            Assert.Equal(2, validated);
+        }
+
+        [Fact]
+        public void UnitLabelsComeFromTheResources()
+        {
+            foreach (Enum unit in Enum.GetValues(typeof(DistanceUnit)).Cast<Enum>().Concat(Enum.GetValues(typeof(TimeUnit)).Cast<Enum>()))
+            {
+                Assert.Equal(Resources.ResourceManager.GetString($"{unit.GetType().Name}_{unit}"), unit.GetAttribute<LocalizedDescriptionAttribute>().Description);
+            }
+        }
+
+        [Fact]
+        public void DropTableDeletesOnlyThatTablesFiles()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var files = new[] { "out.tab", "out.dat", "out.map", "other.tab" }.Select(f => Path.Combine(folder, f)).ToArray();
+            Array.ForEach(files, f => File.WriteAllText(f, f));
+
+            MapInfoDataAccessLibraryHelper.DropTable(files[0]);
+
+            Assert.Equal(new[] { files[3] }, Directory.GetFiles(folder));
+            // A table whose file is there can be written; one without a file has nothing to open.
+            Assert.True(MapInfoDataAccessLibraryHelper.GetTableOpenCapabilities(new FakeTable { FullPath = files[3] }, out var operations));
+            Assert.Equal(TableOperations.ReadWrite, operations);
+            Assert.False(MapInfoDataAccessLibraryHelper.GetTableOpenCapabilities(new FakeTable { FullPath = files[0] }, out _));
+            Directory.Delete(folder, true);
         }
     }
 }
