@@ -173,6 +173,8 @@ namespace MapInfo.Data
     public sealed class Table
     {
         private readonly List<Feature> _features;
+        // The highest key so far, so that an insert need not look through every feature.
+        private int _lastKey;
 
         private Table(string path, DataFormat format, IReadOnlyList<Column> columns, List<Feature> features)
         {
@@ -201,6 +203,7 @@ namespace MapInfo.Data
             }).ToList();
             var table = new Table(path, (DataFormat)Enum.Parse(typeof(DataFormat), header[0]), columns, new List<Feature>());
             table._features.AddRange(lines.Skip(1).Where(l => l.Length > 0).Select(l => Feature.FromLine(table, columns, l)));
+            table._lastKey = table._features.Select(f => int.TryParse(f.Key.Value, out var k) ? k : 0).DefaultIfEmpty(0).Max();
             return table;
         }
 
@@ -214,8 +217,7 @@ namespace MapInfo.Data
         /// <summary>Adds the feature under the next free key and appends it to the file.</summary>
         public void InsertFeature(Feature feature)
         {
-            var next = _features.Select(f => int.TryParse(f.Key.Value, out var k) ? k : 0).DefaultIfEmpty(0).Max() + 1;
-            feature.Key = new Key(next.ToString(CultureInfo.InvariantCulture));
+            feature.Key = new Key((++_lastKey).ToString(CultureInfo.InvariantCulture));
             _features.Add(feature);
             File.AppendAllText(Path, feature.ToLine(TableInfo.Columns) + Environment.NewLine);
         }
