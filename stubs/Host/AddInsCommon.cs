@@ -1,6 +1,5 @@
 // Stand-in for the host's shared add-in library (MapInfo.AddIns.Common). See README.md.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -56,7 +55,7 @@ namespace MapInfo.AddIns.Common
 
         public static void LogEvent(string message)
         {
-            Trace.WriteLine(message);
+            Console.WriteLine(message);
         }
 
         public abstract void Initialize(IMapInfoPro app, string mbxPath);
