@@ -1820,6 +1820,11 @@ namespace DriveTime.ViewModel
 
                 // Convert MI Pro Now layers to native format if needed.
                 inputTablePath = ConvertToMdalSupportTable(selectedInputTbl.Source);
+                // A failed copy has been reported: stop before the output table is touched.
+                if (inputTablePath == null)
+                {
+                    return false;
+                }
             }
 
             // Handle the output table accordingly
@@ -1873,9 +1878,10 @@ namespace DriveTime.ViewModel
                     path = Path.ChangeExtension(Path.Combine(MapInfoProAddInBase.TempFolderPath, Path.GetRandomFileName()), ".tab");
                     _pro.SaveCopyToNativeX(table, path);
                 }
-                catch
+                catch (Exception e)
                 {
                     path = null;
+                    _pro.RunMapBasicCommand($"note \"{e.Message?.Replace("\"", "\"\"")}\"", true);
                 }
             }
             return path;
@@ -2510,12 +2516,12 @@ namespace DriveTime.ViewModel
                             try
                             {
                                 // The output is always mapped here, and only when both the input
-                                // and output files exist.
+                                // and output files exist. It is zoomed to as on completion.
                                 DisplayProcessedOutput(_pro.Catalog.Tables.GetByPath(inputTablePath),
                                     outputTablePath,
                                     outputGuid,
                                     true,
-                                    (OutputMode == OutputMode.Append));
+                                    (OutputMode != OutputMode.Append));
                             }
                             catch (Exception e)
                             {
