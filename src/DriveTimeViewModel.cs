@@ -194,7 +194,7 @@ namespace DriveTime.ViewModel
         private string _liApiCreditBalance;
         private double _liApiProcessingCost;
         private bool _loggedIntoLiApi;
-        private string _processButtonDisableToolTip;
+        private string _processButtonDisabledToolTip;
 
         private SwitchEnum _overlappingRegions;
         private SwitchEnum _returnHoles;
@@ -210,7 +210,7 @@ namespace DriveTime.ViewModel
         private WhichCollection _whichCollection = WhichCollection.Sequential;
         private OutputMode _outputMode = OutputMode.None;
         private IColumn[] _selectedInputTableCols = null;
-        private bool _outputTableStuctureValidationPassed;
+        private bool _outputTableStructureValidationPassed;
         /// <summary>
         /// Serializes access-token fetches across threads.
         /// </summary>
@@ -262,7 +262,7 @@ namespace DriveTime.ViewModel
 
             ProcessCommand = new DelegateCommand(OnProcessCommand_Executed, OnProcessCommand_CanExecute);
             _processOutputCommand = new DelegateCommand(ProcessOutputCommand_Executed);
-            _revertOutputCommand = new DelegateCommand(RevertOuputCommand_Executed, TaskCommand_CanExecute);
+            _revertOutputCommand = new DelegateCommand(RevertOutputCommand_Executed, TaskCommand_CanExecute);
             _commitOutputCommand = new DelegateCommand(CommitOutputCommand_Executed, TaskCommand_CanExecute);
 
             CloseCommand = new DelegateCommand(o => (o as IWindowInfo)?.Close(false));
@@ -378,12 +378,12 @@ namespace DriveTime.ViewModel
 
         public string ProcessButtonDisabledToolTip
         {
-            get => _processButtonDisableToolTip;
+            get => _processButtonDisabledToolTip;
             set
             {
-                if (value != _processButtonDisableToolTip)
+                if (value != _processButtonDisabledToolTip)
                 {
-                    _processButtonDisableToolTip = value;
+                    _processButtonDisabledToolTip = value;
                     OnPropertyChanged(nameof(ProcessButtonDisabledToolTip));
                 }
             }
@@ -994,7 +994,7 @@ namespace DriveTime.ViewModel
 
         private void ValidateOutputTableStructure()
         {
-            _outputTableStuctureValidationPassed = false;
+            _outputTableStructureValidationPassed = false;
             try
             {
                 if (OutputMode == OutputMode.Append)
@@ -1099,7 +1099,7 @@ namespace DriveTime.ViewModel
                                     && typeCol.DataType == MIDbType.Char
                                     && typeCol.Width >= 2)
                                 {
-                                    _outputTableStuctureValidationPassed = true;
+                                    _outputTableStructureValidationPassed = true;
                                 }
                             }
                             finally
@@ -1113,14 +1113,14 @@ namespace DriveTime.ViewModel
                 {
                     // Only Append writes into an existing table's layout, so None and Overwrite
                     // always pass this check.
-                    _outputTableStuctureValidationPassed = true;
+                    _outputTableStructureValidationPassed = true;
                 }
             }
             catch
             {
                 // Any failure while opening or reading the output table counts as a structure
                 // mismatch, which keeps the Process button disabled.
-                _outputTableStuctureValidationPassed = false;
+                _outputTableStructureValidationPassed = false;
             }
 
             (ProcessCommand as DelegateCommand)?.RaiseCanExecuteChanged();
@@ -2244,7 +2244,7 @@ namespace DriveTime.ViewModel
                 return true;
             }
 
-            if (!_outputTableStuctureValidationPassed)
+            if (!_outputTableStructureValidationPassed)
             {
                 errMsg = string.Format(Resources.CreateDriveTimeTask_InvalidOutputStructure_Message, OutputFileName);
                 return true;
@@ -2548,7 +2548,7 @@ namespace DriveTime.ViewModel
             }
         }
 
-        private void RevertOuputCommand_Executed(object param)
+        private void RevertOutputCommand_Executed(object param)
         {
             var outputTablePath = param.ToString();
             if (!string.IsNullOrWhiteSpace(outputTablePath) && File.Exists(outputTablePath))
