@@ -1513,10 +1513,9 @@ namespace DriveTime.ViewModel
                 {
                     return;
                 }
-                var catalog = MapInfoProAddInBase.ThisApplication.MbxPath;
-                var catalogPath = Path.GetDirectoryName(catalog);
+                var mbxFolder = Path.GetDirectoryName(MapInfoProAddInBase.ThisApplication.MbxPath);
                 // The sample table is looked up in a Styles folder next to the add-in's MBX file.
-                _sampleTablePath = Path.Combine(catalogPath ?? "", @"Styles\DriveTimeSampleZones.tab");
+                _sampleTablePath = Path.Combine(mbxFolder ?? "", @"Styles\DriveTimeSampleZones.tab");
                 _sampleTable = Session.Current.Catalog.OpenTable(_sampleTablePath);
                 UpdateSampleImage();
             }
@@ -2502,13 +2501,12 @@ namespace DriveTime.ViewModel
             var paths = param?.ToString();
             if (!string.IsNullOrWhiteSpace(paths))
             {
-                var stringSeparators = new[] { ";" };
-                var taskOutputinfo = paths.Split(stringSeparators, StringSplitOptions.None);
-                if (taskOutputinfo.Length == 4)
+                var taskOutputInfo = paths.Split(';');
+                if (taskOutputInfo.Length == 4)
                 {
-                    string inputTablePath = taskOutputinfo[0];
-                    string outputTablePath = taskOutputinfo[1];
-                    string outputGuid = taskOutputinfo[3];
+                    string inputTablePath = taskOutputInfo[0];
+                    string outputTablePath = taskOutputInfo[1];
+                    string outputGuid = taskOutputInfo[3];
                     if (File.Exists(inputTablePath) && File.Exists(outputTablePath))
                     {
                         MapInfoProAddInBase.Ui.Dispatcher.Invoke(() =>
